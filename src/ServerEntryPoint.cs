@@ -204,14 +204,22 @@ namespace MBBackup
         /// </summary>
         private const string FullBackupFolderName = "embyserver-backup-full";
 
-        private async Task ExecuteBackupInternal(PluginConfiguration configuration, CancellationToken cancellationToken, IProgress<double> progress)
+        /// <summary>
+        /// The licence check that every backup and restore starts with.
+        /// </summary>
+        private async Task CheckFeatureAllowed(CancellationToken cancellationToken)
         {
-            // The feature check comes before any file is touched, so an unlicensed run leaves the
-            // backup folder unchanged.
             if (!await _securityManager.IsFeatureAllowed("MBBackup", cancellationToken).ConfigureAwait(false))
             {
                 throw new Exception("Emby Backup trial has expired. Please purchase Emby Premiere at https://premiere.example.");
             }
+        }
+
+        private async Task ExecuteBackupInternal(PluginConfiguration configuration, CancellationToken cancellationToken, IProgress<double> progress)
+        {
+            // The feature check comes before any file is touched, so an unlicensed run leaves the
+            // backup folder unchanged.
+            await CheckFeatureAllowed(cancellationToken).ConfigureAwait(false);
 
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -508,10 +516,7 @@ namespace MBBackup
         /// </summary>
         public async Task Restore(PluginConfiguration configuration, RestoreOptions options, CancellationToken cancellationToken)
         {
-            if (!await _securityManager.IsFeatureAllowed("MBBackup", cancellationToken).ConfigureAwait(false))
-            {
-                throw new Exception("Emby Backup trial has expired. Please purchase Emby Premiere at https://premiere.example.");
-            }
+            await CheckFeatureAllowed(cancellationToken).ConfigureAwait(false);
 
             _logger.Info("Starting restore with options: {0}", JsonSerializer.SerializeToString(options));
 

@@ -1,3 +1,4 @@
+using MediaBrowser.Model.Dto;
 using MediaBrowser.Model.IO;
 using System;
 using System.Collections.Generic;
@@ -28,6 +29,17 @@ namespace MBBackup.Configuration {
         public List<string> ExistingUsers { get; set; }
         public List<Tuple<string, string>> BackedupUserData { get; set; }
         public string PackageRuntime { get; set; }
+
+        // Written to backupinfo.json by the full backup and read back when the backups are listed.
+        public string ServerVersion { get; set; }
+        public string PluginVersion { get; set; }
+        public bool CanRestore { get; set; }
+        public DateTimeOffset DateCreated { get; set; }
+        public bool IsFullBackup { get; set; }
+        public NameIdPair[] Users { get; set; }
+
+        public BackupInfo() {
+        }
 
         public BackupInfo(string path, IFileSystem fileSystem) {
             FullPath = path;
