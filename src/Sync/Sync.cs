@@ -95,6 +95,16 @@ namespace MBBackup.Sync
             return false;
         }
 
+        /// <summary>
+        /// True when any folder of the relative path is named in ignoreSubfolderNames or the fixed
+        /// list, ignoring case, so nothing at or below such a folder is copied.
+        /// </summary>
+        private bool IgnoreFolder(string relativePath, string[] ignoreSubfolderNames)
+        {
+            return relativePath.Split(IOPath.DirectorySeparatorChar, IOPath.AltDirectorySeparatorChar)
+                .Any(name => ignoreSubfolderNames.Contains(name, StringComparer.OrdinalIgnoreCase) || IgnoreFolders.ContainsKey(name));
+        }
+
         public void SyncDirectories(string source, string destination, bool recursive, string[] ignoreFileNames, string[] ignoreSubfolderNames, string[] limitToFileExtensions, bool deleteRightOnlyFiles, bool throwExceptions, CancellationToken cancellationToken)
         {
             // Source and destination are joined by plain concatenation later, so both roots must
@@ -113,9 +123,9 @@ namespace MBBackup.Sync
 
             foreach (Tuple<string, FileSystemMetadata> file in diff.LeftOnlyFiles)
             {
-                // Ignore rules apply only to new files. Changed files are copied even when their
-                // name would be ignored.
-                if (IgnoreFile(file.Item2.Name, ignoreFileNames))
+                // File name rules apply only to new files. Changed files are copied even when their
+                // name would be ignored, though not below an ignored folder.
+                if (IgnoreFile(file.Item2.Name, ignoreFileNames) || IgnoreFolder(IOPath.GetDirectoryName(file.Item1), ignoreSubfolderNames))
                 {
                     continue;
                 }
@@ -143,26 +153,30 @@ namespace MBBackup.Sync
                     continue;
                 }
 
+                if (IgnoreFolder(IOPath.GetDirectoryName(file.Item1.FullName.Substring(source.Length)), ignoreSubfolderNames))
+                {
+                    continue;
+                }
+
                 TryCopyFile(file.Item1.FullName, file.Item2.FullName, true, false, throwExceptions);
             }
 
-            // Folders only on the source side are copied whole, with their own filters. Ignored
-            // subfolder names are checked only at this top level of the diff.
+            // Folders only on the source side are copied whole, with the same filters, passing
+            // over ignored folder names at any depth.
             if (recursive)
             {
                 foreach (Tuple<string, FileSystemMetadata> subFolder in diff.LeftOnlyFolders)
                 {
-                    if (ignoreSubfolderNames.Contains(subFolder.Item2.Name, StringComparer.OrdinalIgnoreCase))
+                    if (IgnoreFolder(subFolder.Item1, ignoreSubfolderNames))
                     {
                         continue;
                     }
-                    if (IgnoreFolders.ContainsKey(subFolder.Item2.Name)) { continue; }
 
                     cancellationToken.ThrowIfCancellationRequested();
 
                     string targetFolder = MakeFullPath(destination, subFolder.Item1);
 
-                    TryCopyDirectory(subFolder.Item2.FullName, targetFolder, ignoreFileNames, limitToFileExtensions, throwExceptions);
+                    TryCopyDirectory(subFolder.Item2.FullName, targetFolder, ignoreFileNames, ignoreSubfolderNames, limitToFileExtensions, throwExceptions);
                 }
             }
 
@@ -209,13 +223,13 @@ namespace MBBackup.Sync
             }
         }
 
-        private bool TryCopyDirectory(string source, string destination, string[] ignoreFileNames, string[] limitToFileExtensions, bool throwExceptions)
+        private bool TryCopyDirectory(string source, string destination, string[] ignoreFileNames, string[] ignoreSubfolderNames, string[] limitToFileExtensions, bool throwExceptions)
         {
             Logger.Log(LogLevel, "TryCopyDirectory {0} to {1}", source, destination);
 
             try
             {
-                CopyAll(source, destination, ignoreFileNames, limitToFileExtensions, throwExceptions);
+                CopyAll(source, destination, ignoreFileNames, ignoreSubfolderNames, limitToFileExtensions, throwExceptions);
                 return true;
             }
             catch (Exception ex)
@@ -230,7 +244,7 @@ namespace MBBackup.Sync
         /// Directory creation failure is only logged; the file copies that follow will then fail
         /// one by one.
         /// </summary>
-        private void CopyAll(string source, string target, string[] ignoreFileNames, string[] limitToFileExtensions, bool throwExceptions)
+        private void CopyAll(string source, string target, string[] ignoreFileNames, string[] ignoreSubfolderNames, string[] limitToFileExtensions, bool throwExceptions)
         {
             TryCreateDirectory(target);
 
@@ -253,11 +267,10 @@ namespace MBBackup.Sync
                 TryCopyFile(entry.FullName, IOPath.Combine(target, entry.Name), true, false, throwExceptions);
             }
 
-            // Files are copied first, then subfolders recurse. Subfolder names are not checked
-            // against the ignore lists at this depth.
-            foreach (var dir in entries.Where(i => i.IsDirectory))
+            // Files are copied first, then subfolders recurse, passing over ignored folder names.
+            foreach (var dir in entries.Where(i => i.IsDirectory && !IgnoreFolder(i.Name, ignoreSubfolderNames)))
             {
-                CopyAll(dir.FullName, IOPath.Combine(target, dir.Name), ignoreFileNames, limitToFileExtensions, throwExceptions);
+                CopyAll(dir.FullName, IOPath.Combine(target, dir.Name), ignoreFileNames, ignoreSubfolderNames, limitToFileExtensions, throwExceptions);
             }
         }
 
