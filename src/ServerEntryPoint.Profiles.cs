@@ -88,14 +88,15 @@ namespace MBBackup
         }
 
         /// <summary>
-        /// Copies back what the info marks from the profile backup at its FullPath. Folders are
-        /// synced without deleting what is only on the server, and the server is not restarted.
+        /// Copies back what the info marks from the profile backup at its FullPath, which must lie
+        /// inside the backup directory. Folders are synced without deleting what is only on the
+        /// server, and the server is not restarted.
         /// </summary>
         public async Task ExecuteRestore(BackupInfo info, CancellationToken cancellationToken, IProgress<double> progress, bool throwExceptions)
         {
             await CheckFeatureAllowed(cancellationToken).ConfigureAwait(false);
 
-            var backupFolder = info.FullPath;
+            var backupFolder = CombineWithinFolder(Plugin.Instance.Configuration.BackupDirectory, info.FullPath);
             var sync = new Sync.Sync(FileSystem, _logger, LogSeverity.Info);
 
             var items = GetProfileItems(info.BackedupSystemConfig, info.BackedupNotificationSettings, info.BackedupAutoOrganizeSettings,

@@ -483,9 +483,10 @@ namespace MBBackup
 
         /// <summary>
         /// Resolves relativePath under baseFolder and throws if it leaves that folder. With base
-        /// "/b", "x/data" passes, while "../etc" resolves to "/etc" and throws.
+        /// "/b", "x/data" passes, while "../etc" resolves to "/etc" and throws. An absolute path is
+        /// checked as it stands.
         /// </summary>
-        private static string CombineWithinFolder(string baseFolder, string relativePath)
+        internal static string CombineWithinFolder(string baseFolder, string relativePath)
         {
             var combined = Path.Combine(baseFolder, relativePath);
             var root = string.IsNullOrEmpty(baseFolder) ? Directory.GetCurrentDirectory() : Path.GetFullPath(baseFolder);

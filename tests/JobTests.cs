@@ -151,6 +151,16 @@ namespace MBBackup.Tests
                 Assert.Equal("alice", data.Read("config/users/alice/policy.xml"));
                 Assert.Contains("movie1", data.Read("data/userdata/2.json"));
 
+                // A path outside the backup directory is refused, and the server folder stays.
+                var outside = "?Path=" + Uri.EscapeDataString(data.Dir);
+                Assert.Throws<ArgumentException>(() => data.Call("GET", "/MBBackup/Backups" + outside));
+                Assert.Throws<ArgumentException>(() => data.Call("DELETE", "/MBBackup/Backups" + outside));
+                data.Write("outside/notifications.xml", "outside");
+                info.FullPath = Path.Combine(data.Dir, "outside");
+                Assert.Throws<AggregateException>(() => data.Call("POST", "/MBBackup/Profiles/Restore", JsonConvert.SerializeObject(new { Settings = info })));
+                Assert.Equal("<notifications/>", data.Read("config/notifications.xml"));
+                Assert.True(Directory.Exists(data.Dir));
+
                 data.Call("DELETE", "/MBBackup/Backups" + query);
                 Assert.False(Directory.Exists(listed.FullPath));
             }

@@ -1,6 +1,8 @@
+using MediaBrowser.Model.IO;
 using MediaBrowser.Model.Logging;
 using StandInHost;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -94,6 +96,33 @@ namespace MBBackup.Tests
             Assert.True(InRight("library/ab/abc/info.nfo"));
             Assert.False(InRight("library/ab/abc/imagecache"));
             Assert.False(InRight("library/ab/@eaDir"));
+        }
+
+        /// <summary>Cannot list one folder, as a drive that denies access.</summary>
+        private sealed class FailingFileSystem : FileSystem, IFileSystem
+        {
+            private readonly string _failing;
+
+            public FailingFileSystem(string failing)
+            {
+                _failing = failing;
+            }
+
+            IEnumerable<FileSystemMetadata> IFileSystem.GetFileSystemEntries(string path, bool recursive)
+            {
+                return path == _failing ? throw new UnauthorizedAccessException() : GetFileSystemEntries(path, recursive);
+            }
+        }
+
+        [Fact]
+        public void SourceThatCannotBeListedStopsTheSyncAndDeletesNothing()
+        {
+            Write(Left, "a.txt", "a");
+            Write(Right, "a.txt", "a");
+            var sync = new SyncEngine(new FailingFileSystem(Left), new Logger("test"), LogSeverity.Debug);
+
+            Assert.Throws<UnauthorizedAccessException>(() => sync.SyncDirectories(Left, Right, CancellationToken.None));
+            Assert.True(InRight("a.txt"));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using MBBackup.Configuration;
+using MediaBrowser.Controller.Net;
 using MediaBrowser.Model.IO;
 using MediaBrowser.Model.Services;
 using System;
@@ -10,16 +11,19 @@ using System.Threading.Tasks;
 namespace MBBackup.Api {
     [Route("/MBBackup/Backups", "GET")]
     [Route("/MBBackup/Backups", "DELETE")]
+    [Authenticated(Roles = "Admin")]
     internal class RestoreRequest {
         public string Path { get; set; }
     }
 
     [Route("/MBBackup/Profiles/Backup", "POST")]
+    [Authenticated(Roles = "Admin")]
     internal class ProfileBackupRequest {
         public BackupProfile Settings { get; set; }
     }
 
     [Route("/MBBackup/Profiles/Restore", "POST")]
+    [Authenticated(Roles = "Admin")]
     internal class ProfileRestoreRequest {
         public BackupInfo Settings { get; set; }
     }
@@ -44,14 +48,15 @@ namespace MBBackup.Api {
                         }
                     }).Where(i => i != null).OrderByDescending(i => i.Date).ToList();
             } else {
-                // we send the summary of the requested backup directory
-                return new BackupInfo(request.Path, _fileSystem);
+                // we send the summary of the requested backup directory, which must lie inside the backup directory
+                return new BackupInfo(ServerEntryPoint.CombineWithinFolder(Plugin.Instance.Configuration.BackupDirectory, request.Path), _fileSystem);
             }
         }
 
         public void Delete(RestoreRequest request) {
-            if (_fileSystem.DirectoryExists(request.Path)) {
-                _fileSystem.DeleteDirectory(request.Path, true);
+            var path = ServerEntryPoint.CombineWithinFolder(Plugin.Instance.Configuration.BackupDirectory, request.Path);
+            if (_fileSystem.DirectoryExists(path)) {
+                _fileSystem.DeleteDirectory(path, true);
             } else {
                 Plugin.Logger.Error("Attempt to delete invalid backup path {0}", request.Path);
             }

@@ -109,6 +109,7 @@ namespace MBBackup.Sync
             catch (Exception ex)
             {
                 Logger.ErrorException("Error getting file contents of {0}", ex, rootFolder);
+                throw;
             }
         }
     }
