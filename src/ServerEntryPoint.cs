@@ -524,7 +524,7 @@ namespace MBBackup
             var backupFolder = GetBackupFolder(configuration, null);
             if (string.IsNullOrEmpty(backupFolder))
             {
-                throw new MediaBrowser.Common.Extensions.ResourceNotFoundException("Backup not found.");
+                throw new ResourceNotFoundException("Backup not found.");
             }
 
             string databaseBackupPath;

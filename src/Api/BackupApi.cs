@@ -42,9 +42,7 @@ namespace MBBackup.Api
         /// </summary>
         public Task Post(RestoreFromBackup request)
         {
-            var token = CancellationToken.None;
-
-            return ServerEntryPoint.Instance.Restore(Plugin.Instance.Configuration, request, token);
+            return ServerEntryPoint.Instance.Restore(Plugin.Instance.Configuration, request, CancellationToken.None);
         }
 
         /// <summary>
@@ -53,9 +51,7 @@ namespace MBBackup.Api
         /// </summary>
         public void Post(RestoreDataFromBackup request)
         {
-            var token = CancellationToken.None;
-
-            ServerEntryPoint.Instance.RestoreData(Plugin.Instance.Configuration, request, token);
+            ServerEntryPoint.Instance.RestoreData(Plugin.Instance.Configuration, request, CancellationToken.None);
         }
 
         public object Get(GetBackupInfo request)

@@ -43,46 +43,45 @@ namespace MBBackup.Configuration {
 
         public BackupInfo(string path, IFileSystem fileSystem) {
             FullPath = path;
-            var fs = fileSystem;
             Name = Path.GetFileName(path);
 
             BackedupUsers = new List<string>();
             BackedupUserData = new List<Tuple<string, string>>();
 
-            if (fs.DirectoryExists(path)) {
+            if (fileSystem.DirectoryExists(path)) {
                 var logPath = Path.Combine(path, "Backup.log");
 
                 // Old backups won't have a log, so use the creation date
-                Date = fs.FileExists(logPath) ? fs.GetCreationTimeUtc(logPath) : fs.GetCreationTimeUtc(path);
-                Profile = fs.ReadAllText(Path.Combine(path, "profile.txt"));
-                BackedupSystemConfig = fs.FileExists(Path.Combine(path, Path.GetFileName(ServerEntryPoint.Instance.ApplicationPaths.SystemConfigurationFilePath) ?? "system.xml"));
-                BackedupNotificationSettings = fs.FileExists(Path.Combine(path, "notifications.xml"));
-                BackedupAutoOrganizeSettings = fs.FileExists(Path.Combine(path, "autoorganize.xml"));
-                BackedupLiveTvSettings = fs.FileExists(Path.Combine(path, "livetv.xml"));
-                BackedupPlugins = fs.DirectoryExists(Path.Combine(path, "plugins"));
-                BackedupTaskSchedules = fs.DirectoryExists(Path.Combine(path, "ScheduledTasks"));
-                BackedupChannelDlSettings = fs.FileExists(Path.Combine(path, "channels.xml"));
-                BackedupDlnaSettings = fs.FileExists(Path.Combine(path, "dlna.xml"));
-                BackedupSubtitleSettings = fs.FileExists(Path.Combine(path, "subtitles.xml"));
-                BackedupLibrary = fs.DirectoryExists(Path.Combine(path, "library"));
-                BackedupPlaylists = fs.DirectoryExists(Path.Combine(path, "playlists"));
-                BackedupCollections = fs.DirectoryExists(Path.Combine(path, "collections"));
+                Date = fileSystem.FileExists(logPath) ? fileSystem.GetCreationTimeUtc(logPath) : fileSystem.GetCreationTimeUtc(path);
+                Profile = fileSystem.ReadAllText(Path.Combine(path, "profile.txt"));
+                BackedupSystemConfig = fileSystem.FileExists(Path.Combine(path, Path.GetFileName(ServerEntryPoint.Instance.ApplicationPaths.SystemConfigurationFilePath) ?? "system.xml"));
+                BackedupNotificationSettings = fileSystem.FileExists(Path.Combine(path, "notifications.xml"));
+                BackedupAutoOrganizeSettings = fileSystem.FileExists(Path.Combine(path, "autoorganize.xml"));
+                BackedupLiveTvSettings = fileSystem.FileExists(Path.Combine(path, "livetv.xml"));
+                BackedupPlugins = fileSystem.DirectoryExists(Path.Combine(path, "plugins"));
+                BackedupTaskSchedules = fileSystem.DirectoryExists(Path.Combine(path, "ScheduledTasks"));
+                BackedupChannelDlSettings = fileSystem.FileExists(Path.Combine(path, "channels.xml"));
+                BackedupDlnaSettings = fileSystem.FileExists(Path.Combine(path, "dlna.xml"));
+                BackedupSubtitleSettings = fileSystem.FileExists(Path.Combine(path, "subtitles.xml"));
+                BackedupLibrary = fileSystem.DirectoryExists(Path.Combine(path, "library"));
+                BackedupPlaylists = fileSystem.DirectoryExists(Path.Combine(path, "playlists"));
+                BackedupCollections = fileSystem.DirectoryExists(Path.Combine(path, "collections"));
                 IsAuto = path.Contains("- Auto");
 
                 var userFolderPath = Path.Combine(path, "users");
-                if (fs.DirectoryExists(userFolderPath)) {
-                    BackedupUsers.AddRange(fs.GetDirectoryPaths(userFolderPath, false).Select(Path.GetFileName));
+                if (fileSystem.DirectoryExists(userFolderPath)) {
+                    BackedupUsers.AddRange(fileSystem.GetDirectoryPaths(userFolderPath, false).Select(Path.GetFileName));
                 }
 
                 var userdataFolderPath = Path.Combine(path, "userdata");
-                if (fs.DirectoryExists(userdataFolderPath)) {
+                if (fileSystem.DirectoryExists(userdataFolderPath)) {
                     ExistingUsers = ServerEntryPoint.Instance.UserManager.Users.Select(u => u.Name).ToList();
                     AvailableUsers = ExistingUsers.Concat(BackedupUsers).Distinct().ToList();
-                    BackedupUserData.AddRange(fs.GetDirectoryPaths(userdataFolderPath, false).Select(d => GetUserTuple(Path.GetFileName(d))));
+                    BackedupUserData.AddRange(fileSystem.GetDirectoryPaths(userdataFolderPath, false).Select(d => GetUserTuple(Path.GetFileName(d))));
                 }
 
                 try {
-                    PackageRuntime = fs.ReadAllText(Path.Combine(path, "packageruntime.dat"));
+                    PackageRuntime = fileSystem.ReadAllText(Path.Combine(path, "packageruntime.dat"));
                 } catch (FileNotFoundException) {
                     // No runtime file; the default below applies
                 }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using IOPath = System.IO.Path;
 using DirectoryNotFoundException = System.IO.DirectoryNotFoundException;
-using IOFile = System.IO.File;
 using FileNotFoundException = System.IO.FileNotFoundException;
 
 namespace MBBackup.Sync
