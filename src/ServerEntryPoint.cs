@@ -242,22 +242,22 @@ namespace MBBackup
 
             sync.SyncDirectories(paths.RootFolderPath, Path.Combine(backupFolder, "root"), cancellationToken);
 
-            // No subfolders are excluded. The two cache folder names below are skipped inside
+            // No file names are excluded. The two cache folder names below are skipped inside
             // every metadata and playlist tree.
-            var excludeSubFolders = new string[] { };
+            var excludeFileNames = new string[] { };
 
             var excludeFolders = new string[] { "imagecache", "thumbnailcache" };
 
-            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "collections"), Path.Combine(backupFolder, "metadata", "collections"), excludeSubFolders, excludeFolders, cancellationToken);
-            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "genres"), Path.Combine(backupFolder, "metadata", "genres"), excludeSubFolders, excludeFolders, cancellationToken);
-            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "musicgenres"), Path.Combine(backupFolder, "metadata", "musicgenres"), excludeSubFolders, excludeFolders, cancellationToken);
-            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "gamegenres"), Path.Combine(backupFolder, "metadata", "gamegenres"), excludeSubFolders, excludeFolders, cancellationToken);
-            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "studios"), Path.Combine(backupFolder, "metadata", "studios"), excludeSubFolders, excludeFolders, cancellationToken);
-            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "tags"), Path.Combine(backupFolder, "metadata", "tags"), excludeSubFolders, excludeFolders, cancellationToken);
-            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "views"), Path.Combine(backupFolder, "metadata", "views"), excludeSubFolders, excludeFolders, cancellationToken);
+            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "collections"), Path.Combine(backupFolder, "metadata", "collections"), excludeFileNames, excludeFolders, cancellationToken);
+            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "genres"), Path.Combine(backupFolder, "metadata", "genres"), excludeFileNames, excludeFolders, cancellationToken);
+            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "musicgenres"), Path.Combine(backupFolder, "metadata", "musicgenres"), excludeFileNames, excludeFolders, cancellationToken);
+            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "gamegenres"), Path.Combine(backupFolder, "metadata", "gamegenres"), excludeFileNames, excludeFolders, cancellationToken);
+            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "studios"), Path.Combine(backupFolder, "metadata", "studios"), excludeFileNames, excludeFolders, cancellationToken);
+            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "tags"), Path.Combine(backupFolder, "metadata", "tags"), excludeFileNames, excludeFolders, cancellationToken);
+            sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "views"), Path.Combine(backupFolder, "metadata", "views"), excludeFileNames, excludeFolders, cancellationToken);
 
-            sync.SyncDirectories(Path.Combine(paths.DataPath, "playlists"), Path.Combine(backupFolder, "data", "playlists"), excludeSubFolders, excludeFolders, cancellationToken);
-            sync.SyncDirectories(Path.Combine(paths.DataPath, "userplaylists"), Path.Combine(backupFolder, "data", "userplaylists"), excludeSubFolders, excludeFolders, cancellationToken);
+            sync.SyncDirectories(Path.Combine(paths.DataPath, "playlists"), Path.Combine(backupFolder, "data", "playlists"), excludeFileNames, excludeFolders, cancellationToken);
+            sync.SyncDirectories(Path.Combine(paths.DataPath, "userplaylists"), Path.Combine(backupFolder, "data", "userplaylists"), excludeFileNames, excludeFolders, cancellationToken);
 
             sync.TryCopyFileIfChanged(
                 Path.Combine(paths.DataPath, "livetv", LiveTvSeriesTimers),
@@ -285,7 +285,7 @@ namespace MBBackup
             // backup, so the backup never keeps a stale copy of it.
             if (configuration.BackupMetadataMusicArtists)
             {
-                sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "musicartists"), Path.Combine(backupFolder, "metadata", "musicartists"), excludeSubFolders, excludeFolders, cancellationToken);
+                sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "musicartists"), Path.Combine(backupFolder, "metadata", "musicartists"), excludeFileNames, excludeFolders, cancellationToken);
             }
             else
             {
@@ -294,7 +294,7 @@ namespace MBBackup
 
             if (configuration.BackupMetadataMusicAlbums)
             {
-                sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "musicalbums"), Path.Combine(backupFolder, "metadata", "musicalbums"), excludeSubFolders, excludeFolders, cancellationToken);
+                sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "musicalbums"), Path.Combine(backupFolder, "metadata", "musicalbums"), excludeFileNames, excludeFolders, cancellationToken);
             }
             else
             {
@@ -303,7 +303,7 @@ namespace MBBackup
 
             if (configuration.BackupMetadataLibrary)
             {
-                sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "library"), Path.Combine(backupFolder, "metadata", "library"), excludeSubFolders, excludeFolders, cancellationToken);
+                sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "library"), Path.Combine(backupFolder, "metadata", "library"), excludeFileNames, excludeFolders, cancellationToken);
             }
             else
             {
@@ -312,7 +312,7 @@ namespace MBBackup
 
             if (configuration.BackupMetadataPeople)
             {
-                sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "people"), Path.Combine(backupFolder, "metadata", "people"), excludeSubFolders, excludeFolders, cancellationToken);
+                sync.SyncDirectories(Path.Combine(paths.InternalMetadataPath, "people"), Path.Combine(backupFolder, "metadata", "people"), excludeFileNames, excludeFolders, cancellationToken);
             }
             else
             {

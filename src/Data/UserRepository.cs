@@ -58,13 +58,13 @@ namespace MBBackup.Data
         /// </summary>
         private User GetUser(IResultSet row)
         {
-            long internalID = row.GetInt64(0);
+            long internalId = row.GetInt64(0);
             Guid guid = row.GetGuid(1);
 
             ReadOnlySpan<byte> userBytes = row.GetBlob(2);
 
             var user = _jsonSerializer.DeserializeFromBytes<User>(userBytes);
-            user.InternalId = internalID;
+            user.InternalId = internalId;
             user.Id = guid;
 
             return user;

@@ -38,10 +38,10 @@ namespace MBBackup.Sync
 
             // Folders present on both sides are dropped here, so only folders on one side reach
             // the result. The array copy lets both dictionaries be changed while looping.
-            foreach (var file in leftFolders.Keys.Intersect(rightFolders.Keys, StringComparer.Ordinal).ToArray())
+            foreach (var folder in leftFolders.Keys.Intersect(rightFolders.Keys, StringComparer.Ordinal).ToArray())
             {
-                leftFolders.Remove(file);
-                rightFolders.Remove(file);
+                leftFolders.Remove(folder);
+                rightFolders.Remove(folder);
             }
 
             foreach (KeyValuePair<string, FileSystemMetadata> file in leftFiles)

@@ -280,10 +280,10 @@ namespace MBBackup.Sync
 
         public bool TryCopyFileIfChanged(string source, string destination, bool logIfNotFound, bool throwExceptions)
         {
-            var file1 = FileSystem.GetFileInfo(source);
-            var file2 = FileSystem.GetFileInfo(destination);
+            var sourceFile = FileSystem.GetFileInfo(source);
+            var destinationFile = FileSystem.GetFileInfo(destination);
 
-            if (file1.Exists && file2.Exists && AreContentsIdentical(file1, file2))
+            if (sourceFile.Exists && destinationFile.Exists && AreContentsIdentical(sourceFile, destinationFile))
             {
                 Logger.Log(LogLevel, "Files are identical, no need to copy again: {0} to {1}", source, destination);
                 return true;
@@ -340,13 +340,13 @@ namespace MBBackup.Sync
             }
         }
 
-        public bool TryDeleteDirectory(string file)
+        public bool TryDeleteDirectory(string directory)
         {
-            Logger.Log(LogLevel, "TryDeleteDirectory {0}", file);
+            Logger.Log(LogLevel, "TryDeleteDirectory {0}", directory);
 
             try
             {
-                FileSystem.DeleteDirectory(file, true);
+                FileSystem.DeleteDirectory(directory, true);
                 return true;
             }
             catch (DirectoryNotFoundException)
@@ -355,7 +355,7 @@ namespace MBBackup.Sync
             }
             catch (Exception ex)
             {
-                Logger.ErrorException("Error deleting file {0}", ex, file);
+                Logger.ErrorException("Error deleting file {0}", ex, directory);
                 return false;
             }
         }
